@@ -13,9 +13,10 @@ public static class MelredexExtensions
         var options = new MelredexOptions();
         configure(options);
         // Options are validated at registration, so a missing SiteId or a relative or unparsable
-        // EdgeUrl fails at startup rather than on the first fetch.
+        // EdgeUrl fails at startup rather than on the first fetch. On Unix a path such as "/edge"
+        // parses as an absolute file URI, so that counts as relative too.
         if (string.IsNullOrWhiteSpace(options.SiteId) ||
-            !Uri.TryCreate(options.EdgeUrl, UriKind.Absolute, out _))
+            !Uri.TryCreate(options.EdgeUrl, UriKind.Absolute, out var edge) || edge.IsFile)
             throw new InvalidOperationException(
                 "melredex: SiteId and the address of the Edge (EdgeUrl) are required.");
 

@@ -24,9 +24,9 @@ public sealed class MelredexCspMiddleware
             foreach (var name in new[] { "Content-Security-Policy", "Content-Security-Policy-Report-Only" })
             {
                 // Only existing policies are extended; a response without CSP stays without one,
-                // and several header values are joined with commas before parsing.
+                // and each header value is a policy of its own, so each is extended on its own.
                 if (headers.TryGetValue(name, out StringValues value) && value.Count > 0)
-                    headers[name] = _csp.Extend(value.ToString());
+                    headers[name] = new StringValues(value.Select(policy => _csp.Extend(policy!)).ToArray());
             }
             return Task.CompletedTask;
         });
