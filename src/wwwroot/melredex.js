@@ -48,7 +48,7 @@
     function el(tag, attributes) {
         var node = document.createElement(tag);
         for (var name in attributes || {}) node.setAttribute(name, attributes[name]);
-        node.append.apply(node, [].slice.call(arguments, 2).filter(function (child) { return child != null; }));
+        node.append.apply(node, [].slice.call(arguments, 2));
         return node;
     }
 
@@ -156,7 +156,7 @@
     function open(config, settings) {
         if (banner) banner.remove();
         var ids = (config.categories || []).map(function (category) { return category.id; });
-        var accepted = stored(config) || ["necessary"];
+        var accepted = stored(config) || [];
         var boxes = el("div");
         ids.forEach(function (id) {
             var box = el("input", { type: "checkbox", value: id });
@@ -190,8 +190,7 @@
         release(["necessary"].concat(accepted || []));
         document.querySelectorAll("[data-melredex-policy]").forEach(function (marker) { fillPolicy(marker, config); });
         document.addEventListener("click", function (event) {
-            var link = event.target.closest && event.target.closest("[data-melredex-open]");
-            if (!link) return;
+            if (!event.target.closest("[data-melredex-open]")) return;
             event.preventDefault();
             open(config, true);
         });
