@@ -88,7 +88,15 @@ public sealed class MelredexConfigProvider : BackgroundService
         // A missing file is ignored silently; an unreadable or invalid one leaves no snapshot.
         if (file is null || !File.Exists(file))
             return;
-        var json = File.ReadAllText(file);
+        string json;
+        try
+        {
+            json = File.ReadAllText(file);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return;
+        }
         if (Parse(json) is { } config)
             _current = new Snapshot(config, json, null);
     }

@@ -24,9 +24,12 @@ public sealed class MelredexCspMiddleware
             foreach (var name in new[] { "Content-Security-Policy", "Content-Security-Policy-Report-Only" })
             {
                 // Only existing policies are extended; a response without CSP stays without one,
-                // and each header value is a policy of its own, so each is extended on its own.
+                // and each header value, like each comma-separated policy within one, is a policy of
+                // its own, so each is extended on its own.
                 if (headers.TryGetValue(name, out StringValues value) && value.Count > 0)
-                    headers[name] = new StringValues(value.Select(policy => _csp.Extend(policy!)).ToArray());
+                    headers[name] = new StringValues(value
+                        .SelectMany(header => header!.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                        .Select(policy => _csp.Extend(policy)).ToArray());
             }
             return Task.CompletedTask;
         });

@@ -7,11 +7,15 @@ namespace Melredex.Client.Tests;
 
 public class MelredexConfigProviderTests
 {
-    [Fact]
-    public async Task The_hosted_service_reads_the_fallback_then_fetches_from_the_Edge()
+    // A fallback file held locked is skipped, and the fetch still runs.
+    [Theory]
+    [InlineData(false, 1)]
+    [InlineData(true, null)]
+    public async Task The_hosted_service_reads_the_fallback_then_fetches_from_the_Edge(bool locked, int? fallbackVersion)
     {
         var file = Path.GetTempFileName();
         File.WriteAllText(file, Site.Config.Replace("\"version\":3", "\"version\":1"));
+        using var lockHolder = locked ? new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None) : null;
         MelredexConfigProvider provider = null!;
         int? versionAtFetch = null;
         Uri? fetched = null;
@@ -28,7 +32,7 @@ public class MelredexConfigProviderTests
             await Task.Delay(50);
         await hosted.StopAsync(default);
 
-        Assert.Equal(1, versionAtFetch);
+        Assert.Equal(fallbackVersion, versionAtFetch);
         Assert.Equal("http://localhost:7180/v1/sites/demo/config", fetched?.ToString());
         Assert.Equal(3, provider.Current?.Config.Version);
     }

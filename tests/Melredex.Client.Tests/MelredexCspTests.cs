@@ -41,13 +41,14 @@ public class MelredexCspTests
     }
 
     [Fact]
-    public async Task Without_config_each_policy_value_is_extended_on_its_own()
+    public async Task Without_config_each_policy_is_extended_on_its_own()
     {
-        using var response = await Get(null, "Content-Security-Policy-Report-Only", "default-src 'self'", "img-src *");
+        using var response = await Get(null, "Content-Security-Policy-Report-Only", "default-src 'self'", "img-src *, font-src *");
 
         Assert.Equal([
             "default-src 'self'; connect-src 'self' http://localhost:7180; report-uri http://localhost:7180/v1/csp-reports?site=demo",
             "img-src *; connect-src 'self' http://localhost:7180; report-uri http://localhost:7180/v1/csp-reports?site=demo",
+            "font-src *; connect-src 'self' http://localhost:7180; report-uri http://localhost:7180/v1/csp-reports?site=demo",
         ], response.Headers.GetValues("Content-Security-Policy-Report-Only"));
     }
 
