@@ -26,16 +26,16 @@ public sealed class MelredexCsp
         if (config is null || config.NeedsConsent)
         {
             if (Uri.TryCreate(_options.EdgeUrl, UriKind.Absolute, out var edge))
-                add("connect-src", edge.GetLeftPart(UriPartial.Authority));
+                Add("connect-src", edge.GetLeftPart(UriPartial.Authority));
         }
 
         foreach (var origin in config?.Origins ?? [])
         {
             foreach (var directive in origin.Directives)
-                add(directive, origin.Origin);
+                Add(directive, origin.Origin);
         }
 
-        void add(string directive, string source)
+        void Add(string directive, string source)
         {
             if (!sources.TryGetValue(directive, out var list))
                 sources[directive] = list = [];
