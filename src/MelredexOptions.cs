@@ -16,7 +16,7 @@ public sealed class MelredexOptions
     // Snapshot used at startup if the Edge is not available.
     public string? FallbackFile { get; set; }
 
-    // MelredexCsp.Extend CSP-report-uri => Edge  
+    // Lets MelredexCsp.Extend add a report-uri that sends CSP violations to the Edge.
     public bool ReportCspViolations { get; set; } = true;
 
     internal string ConfigUrl => $"{EdgeUrl.TrimEnd('/')}/v1/sites/{SiteId}/config";

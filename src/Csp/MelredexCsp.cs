@@ -22,7 +22,7 @@ public sealed class MelredexCsp
         var sources = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         var config = _provider.Current?.Config;
 
-        // Until someone has consented, the banner already needs the site's own connection to the Edge (consent log, ...connect-src).
+        // Until someone has consented, the banner needs the site's own connection to the Edge for the consent log, so the Edge goes into connect-src.
         if (config is null || config.NeedsConsent)
         {
             if (Uri.TryCreate(_options.EdgeUrl, UriKind.Absolute, out var edge))
